@@ -96,4 +96,65 @@ public class LauncherTests : IDisposable
         Assert.True(Run(() => false));
         Assert.Null(player.Version_Launcher);
     }
+
+    [Fact]
+    public void LauncherStartChecksTheVersion()
+    {
+        Directory.CreateDirectory(TempDownload + "/old");
+        File.WriteAllText(PlayerFile, "{\"Version_Launcher\":\"0.0.1\"}");
+        File.WriteAllText("DeleteFiles.bat", "");
+        File.WriteAllText(root + "/server/version.txt", "0.0.1");
+        var launcher = Build<Launcher>("versionUrl=" + url + "version.txt");
+        Run(() => launcher.Button_Games.activeSelf);
+        Assert.False(Directory.Exists(TempDownload));
+        Assert.Equal(("Current Version", "0.0.1", false), (launcher.Kb.text, launcher.Launcher_Version.text, launcher.New_Version.activeSelf));
+
+        File.WriteAllText(root + "/server/version.txt", "0.0.2");
+        launcher = Build<Launcher>("versionUrl=" + url + "version.txt");
+        Run(() => launcher.Kb.text.StartsWith("Download"));
+        Assert.Equal(("Download Patch : 0 %", true, false), (launcher.Kb.text, launcher.New_Version.activeSelf, launcher.Button_Games.activeSelf));
+        Assert.NotEqual(Quaternion.Euler(0, 0, 0), launcher.Loading.rotation);
+    }
+
+    [Fact]
+    public void LauncherUpdatesThroughTheExtractedFolder()
+    {
+        string[] settings = ["versionUrl=" + url + "version.txt", "downloadUrl=" + url + "RizzMaker-Test.zip"];
+        File.WriteAllText("DeleteFiles.bat", "");
+        var launcher = Build<Launcher>(settings);
+        Run(() => launcher.New_Version.activeSelf);
+        launcher.gameObject.SendMessage("StartDownload");
+        Assert.True(Run(() => false));
+        Assert.Equal(100, launcher.progressBar.value);
+        var folder = TempDownload + "/RizzMaker-Test";
+        Assert.Equal("program", File.ReadAllText(folder + "/RizzMakerProgram_Data/sharedassets0.assets.resS"));
+        Assert.False(File.Exists(folder + "/UnityDll.zip") || File.Exists(folder + "/RizzMakerProgram_Data/sharedassets0.assets.resS.zip"));
+        Assert.Equal((install, true), (SaveSystem.LoadPlayer().Initial_Path, SaveSystem.LoadPlayer().New_Launcher));
+        AssertRan(folder + "/DeleteFiles.bat");
+
+        // The run that DeleteFiles.bat starts, in the extracted folder; the link stands for Windows' one C: drive.
+        Directory.SetCurrentDirectory(folder);
+        Directory.CreateSymbolicLink("C:", install + "/C:");
+        launcher = Build<Launcher>(settings);
+        Assert.True(Run(() => false));
+        Assert.Equal(install, launcher.Test.text);
+        Assert.Equal("dll", File.ReadAllText(install + "/UnityPlayer.dll"));
+        Assert.Equal(("0.0.2", false), (SaveSystem.LoadPlayer().Version_Launcher, SaveSystem.LoadPlayer().New_Launcher));
+        AssertRan(install + "/RMLauncher.bat");
+
+        Directory.SetCurrentDirectory(install);
+        launcher = Build<Launcher>(settings);
+        Run(() => launcher.Button_Games.activeSelf || launcher.New_Version.activeSelf);
+        Assert.True(launcher.Button_Games.activeSelf);
+    }
+
+    [Fact]
+    public void LinksOpenTheirFieldsUrls()
+    {
+        string[] links = ["Web_Site=w", "News_1=n1", "News_2=n2", "Social_1=f", "Social_2=d", "Social_3=y"];
+        foreach (var scene in new[] { Scene.Build<Launcher>(links), Scene.Build<RMLauncher>(links) })
+            foreach (var button in new[] { "WebSite", "News1", "News2", "Facebook", "Discord", "Youtube" })
+                scene.SendMessage(button);
+        Assert.Equal(string.Concat(Enumerable.Repeat("OpenURL w\nOpenURL n1\nOpenURL n2\nOpenURL f\nOpenURL d\nOpenURL y\n", 2)), output.ToString());
+    }
 }

@@ -102,7 +102,6 @@ public class Launcher : MonoBehaviour
                 File.Copy(file, destFile, true);
             }
 
-            _player.Version_Launcher = latestVersion;
             _player.New_Launcher = false;
             _player.SavePlayer();
 
@@ -167,7 +166,12 @@ public class Launcher : MonoBehaviour
         string zipPath = Path.Combine(destinationPath, "RizzMaker-Test.zip");
         www.downloadHandler = new DownloadHandlerFile(zipPath);
 
-        yield return www.SendWebRequest();
+        www.SendWebRequest();
+        do
+        {
+            yield return null;
+            progressBar.value = www.downloadProgress * 100;
+        } while (!www.isDone);
 
         ZipFile.ExtractToDirectory(Temp_Path + "/RizzMaker-Test.zip", Temp_Path);
 
@@ -183,6 +187,7 @@ public class Launcher : MonoBehaviour
 
 
         _player.Initial_Path = Directory.GetCurrentDirectory();
+        _player.Version_Launcher = latestVersion;
         _player.New_Launcher = true;
         _player.SavePlayer();
         
