@@ -157,4 +157,59 @@ public class LauncherTests : IDisposable
                 scene.SendMessage(button);
         Assert.Equal(string.Concat(Enumerable.Repeat("OpenURL w\nOpenURL n1\nOpenURL n2\nOpenURL f\nOpenURL d\nOpenURL y\n", 2)), output.ToString());
     }
+
+    [Fact]
+    public void RMLauncherStartReadsTheServedVersion()
+    {
+        var launcher = Build<RMLauncher>("Download_Launch_Version=" + url + "LauncherVersion.zip");
+        var data = Application.dataPath;
+        Func<bool> deleted = () => !File.Exists(data + "/LauncherVersion.zip") && !File.Exists(data + "/RizzMaker-main/LauncherVersion.txt");
+        Run(() => launcher.New_Versione_Mex.activeSelf && deleted());
+        Assert.Equal(("0.0.1", true, false, true), (launcher.Launcher_Version.text, launcher.New_Versione_Mex.activeSelf, launcher.Button_Games.activeSelf, deleted()));
+
+        File.WriteAllText(PlayerFile, "{\"Version_Launcher\":\"0.0.2\"}");
+        launcher = Build<RMLauncher>("Download_Launch_Version=" + url + "LauncherVersion.zip");
+        Run(() => launcher.Button_Games.activeSelf);
+        Assert.Equal(("0.0.2", true, false), (launcher.Launcher_Version.text, launcher.Button_Games.activeSelf, launcher.New_Versione_Mex.activeSelf));
+
+        launcher = Build<RMLauncher>("Download_Launch_Version=" + url + "missing.zip");
+        Run(() => false, 1);
+        Assert.False(launcher.Button_Games.activeSelf || launcher.New_Versione_Mex.activeSelf);
+        Assert.DoesNotContain("Exception", output.ToString());
+    }
+
+    [Fact]
+    public void RMLauncherDownloadsTheNewVersionAgainAfterAnUpdate()
+    {
+        for (int update = 0; update < 2; update++)
+        {
+            output.GetStringBuilder().Clear();
+            var launcher = Build<RMLauncher>("Download_Launch_Version=" + url + "LauncherVersion.zip", "Download_new_Launcher=" + url + "RizzMaker-Test.zip");
+            Run(() => !File.Exists(Application.dataPath + "/LauncherVersion.zip")); // the version is checked
+            launcher.gameObject.SendMessage("DownloadNewVersion");
+            Assert.True(launcher.Loading.gameObject.activeSelf);
+            Run(() => output.ToString().Contains("Win32Exception")); // the elevated ("runas") start is Windows' only
+            Assert.Contains("Win32Exception", output.ToString());
+            var folder = Application.dataPath + "/temp/RizzMaker-Test";
+            Assert.Equal(("dll", "rm"), (File.ReadAllText(folder + "/UnityPlayer.dll"), File.ReadAllText(folder + "/RMLauncher_Data/sharedassets0.assets.resS")));
+            Assert.Equal(("0.0.2", true), (SaveSystem.LoadPlayer().Version_Launcher, SaveSystem.LoadPlayer().New_Launcher));
+            File.WriteAllText(PlayerFile, "{\"Version_Launcher\":\"0.0.2\"}"); // as the end of the update leaves it
+        }
+    }
+
+    [Fact]
+    public void RMLauncherReinstallsTheProgramAfterAnUpdate()
+    {
+        Build<RMLauncher>("Download_new_Launcher=" + url + "RizzMaker-Test.zip");
+        var folder = Application.dataPath + "/RMLauncher/RizzMaker-Test";
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(folder + "/old.txt", "");
+        Directory.CreateDirectory(Path.GetDirectoryName(PlayerFile));
+        File.WriteAllText(PlayerFile, "{\"Version_Launcher\":\"0.0.2\",\"New_Launcher\":true}");
+        Run(() => output.ToString().Contains("Win32Exception"));
+        Assert.Contains("Win32Exception", output.ToString());
+        Assert.False(File.Exists(folder + "/old.txt"));
+        Assert.Equal(("dll", "program"), (File.ReadAllText(folder + "/UnityPlayer.dll"), File.ReadAllText(folder + "/RizzMakerProgram_Data/sharedassets0.assets.resS")));
+        Assert.False(SaveSystem.LoadPlayer().New_Launcher);
+    }
 }

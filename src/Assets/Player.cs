@@ -25,12 +25,12 @@ public class Player : MonoBehaviour
             New_Launcher = false;
             SavePlayer();
 
-            _launcher.AfterStart();
+            Target.SendMessage("AfterStart");
         }
         else
         {
             LoadPlayer();
-            _launcher.AfterStart();
+            Target.SendMessage("AfterStart");
         }
     }
 
