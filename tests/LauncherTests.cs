@@ -114,6 +114,10 @@ public class LauncherTests : IDisposable
         Run(() => launcher.Kb.text.StartsWith("Download"));
         Assert.Equal(("Download Patch : 0 %", true, false), (launcher.Kb.text, launcher.New_Version.activeSelf, launcher.Button_Games.activeSelf));
         Assert.NotEqual(Quaternion.Euler(0, 0, 0), launcher.Loading.rotation);
+
+        launcher = Build<Launcher>("versionUrl=" + url + "missing.txt"); // a failed request offers no update
+        Run(() => launcher.Button_Games.activeSelf);
+        Assert.False(launcher.New_Version.activeSelf);
     }
 
     [Fact]
@@ -181,6 +185,7 @@ public class LauncherTests : IDisposable
     [Fact]
     public void RMLauncherDownloadsTheNewVersionAgainAfterAnUpdate()
     {
+        Directory.CreateDirectory(install + "/RMLauncher_Data/temp"); // as a failed download leaves it
         for (int update = 0; update < 2; update++)
         {
             output.GetStringBuilder().Clear();
@@ -211,5 +216,11 @@ public class LauncherTests : IDisposable
         Assert.False(File.Exists(folder + "/old.txt"));
         Assert.Equal(("dll", "program"), (File.ReadAllText(folder + "/UnityPlayer.dll"), File.ReadAllText(folder + "/RizzMakerProgram_Data/sharedassets0.assets.resS")));
         Assert.False(SaveSystem.LoadPlayer().New_Launcher);
+
+        Directory.Delete(Application.dataPath + "/RMLauncher", true);
+        File.WriteAllText(PlayerFile, "{\"Version_Launcher\":\"0.0.2\",\"New_Launcher\":true}");
+        var launcher = Build<RMLauncher>("Download_new_Launcher=" + url + "RizzMaker-Test.zip", "Download_Launch_Version=" + url + "LauncherVersion.zip");
+        Run(() => launcher.Button_Games.activeSelf && File.Exists(folder + "/UnityPlayer.dll"));
+        Assert.True(launcher.Button_Games.activeSelf && File.Exists(folder + "/UnityPlayer.dll"));
     }
 }

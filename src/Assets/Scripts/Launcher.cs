@@ -132,7 +132,7 @@ public class Launcher : MonoBehaviour
 
         latestVersion = versionRequest.downloadHandler.text.Trim();
 
-        if (latestVersion != _player.Version_Launcher)
+        if (versionRequest.result == UnityWebRequest.Result.Success && latestVersion != _player.Version_Launcher)
         {
             New_Version.SetActive(true);
             Start_Loading = true;

@@ -58,7 +58,10 @@ public class RMLauncher : MonoBehaviour
         
         if (_player.New_Launcher)
         {
-            Directory.Delete(Application.dataPath + "/RMLauncher/RizzMaker-Test", true);
+            if (Directory.Exists(Application.dataPath + "/RMLauncher/RizzMaker-Test"))
+            {
+                Directory.Delete(Application.dataPath + "/RMLauncher/RizzMaker-Test", true);
+            }
             StartCoroutine(DownloadVersion());
         }
         else
@@ -66,7 +69,10 @@ public class RMLauncher : MonoBehaviour
             if (Directory.Exists(Application.dataPath + "/temp"))
             {
                 File.Delete(Application.dataPath + "/temp/RizzMaker-Test.zip");
-                Directory.Delete(Application.dataPath + "/temp/RizzMaker-Test", true);
+                if (Directory.Exists(Application.dataPath + "/temp/RizzMaker-Test"))
+                {
+                    Directory.Delete(Application.dataPath + "/temp/RizzMaker-Test", true);
+                }
                 
                 if (File.Exists(Application.dataPath + "/RMLauncher/RizzMaker-Test/RizzMaker-Test.zip"))
                 {
@@ -188,9 +194,9 @@ public class RMLauncher : MonoBehaviour
             }
             else
             {
-                if (!File.Exists(Application.dataPath + "/RMlauncher"))
+                if (!File.Exists(Application.dataPath + "/RMLauncher"))
                 {
-                    Directory.CreateDirectory(Application.dataPath + "/RMlauncher");
+                    Directory.CreateDirectory(Application.dataPath + "/RMLauncher");
                 }
                 
                 UnityWebRequest url = new UnityWebRequest(Download_new_Launcher, "GET");
