@@ -54,7 +54,7 @@ public class Launcher : MonoBehaviour
     {
         if (File.Exists(Directory.GetCurrentDirectory()+ "/DeleteFiles.bat"))
         {
-           StartCoroutine(NewTest());
+           StartCoroutine(InstallOrCheckVersion());
         }
         else
         {
@@ -82,7 +82,7 @@ public class Launcher : MonoBehaviour
         
     }
 
-    private IEnumerator NewTest()
+    private IEnumerator InstallOrCheckVersion()
     {
         
         yield return new WaitForSeconds(0.1f);
@@ -160,10 +160,8 @@ public class Launcher : MonoBehaviour
         }
 
 
-        string destinationPath = Temp_Path;
-
         UnityWebRequest www = UnityWebRequest.Get(downloadUrl);
-        string zipPath = Path.Combine(destinationPath, "RizzMaker-Test.zip");
+        string zipPath = Path.Combine(Temp_Path, "RizzMaker-Test.zip");
         www.downloadHandler = new DownloadHandlerFile(zipPath);
 
         www.SendWebRequest();
@@ -176,14 +174,14 @@ public class Launcher : MonoBehaviour
         ZipFile.ExtractToDirectory(Temp_Path + "/RizzMaker-Test.zip", Temp_Path);
 
         string Source = Temp_Path + "/RizzMaker-Test";
-        string Source2 = Temp_Path + "/RizzMaker-Test/RizzMakerProgram_Data";
+        string Source_Data = Temp_Path + "/RizzMaker-Test/RizzMakerProgram_Data";
         
         ZipFile.ExtractToDirectory(Source + "/UnityDll.zip", Source);
 
         File.Delete(Source +"/UnityDll.zip");
 
-        ZipFile.ExtractToDirectory(Source2 + "/sharedassets0.assets.resS.zip", Source2);
-        File.Delete(Source2 +"/sharedassets0.assets.resS.zip");
+        ZipFile.ExtractToDirectory(Source_Data + "/sharedassets0.assets.resS.zip", Source_Data);
+        File.Delete(Source_Data +"/sharedassets0.assets.resS.zip");
 
 
         _player.Initial_Path = Directory.GetCurrentDirectory();
